@@ -1,0 +1,11 @@
+namespace Edith
+{
+    public partial class Escaner
+    {
+        // ===================== Microsoft Office =====================
+
+        private void EscanearOffice()
+        {
+        }
+    }
+}

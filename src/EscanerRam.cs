@@ -1,0 +1,11 @@
+namespace Edith
+{
+    public partial class Escaner
+    {
+        // ===================== Memoria RAM =====================
+
+        private void EscanearRam()
+        {
+        }
+    }
+}

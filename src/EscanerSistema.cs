@@ -1,0 +1,17 @@
+namespace Edith
+{
+    public partial class Escaner
+    {
+        // ===================== Batería =====================
+
+        private void EscanearBateria()
+        {
+        }
+
+        // ===================== Sistema operativo =====================
+
+        private void EscanearSistema()
+        {
+        }
+    }
+}

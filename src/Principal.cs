@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace Edith
+{
+    /// <summary>Ventana principal.</summary>
+    public class Principal
+    {
+        public Window Win;
+    }
+}
