@@ -52,7 +52,7 @@ namespace Edith.Tests
             var nuevas = Secciones(cambios);
             var texto = secciones.Where(s => !nuevas.Any(n => n[0] == s[0])).Concat(nuevas.Where(n => n.Count > 1))
                                  .SelectMany(s => s);
-            var ruta = Path.Combine(Path.GetTempPath(), "edith_wmi_prueba.txt");
+            var ruta = Path.Combine(Path.GetTempPath(), "edith_wmi_" + System.Diagnostics.Process.GetCurrentProcess().Id + ".txt");
             File.WriteAllLines(ruta, texto);
             Environment.SetEnvironmentVariable("EDITH_WMI", ruta);
         }
