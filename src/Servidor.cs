@@ -11,7 +11,7 @@ namespace Edith
     /// <summary>Comunicación con el servidor: chips, reportes y envío de inventario.</summary>
     public static class Servidor
     {
-        private const string Base = "https://servidor.example/edith/api/";
+        private static string Base { get { return Environment.GetEnvironmentVariable("EDITH_SERVIDOR") ?? "https://servidor.example/edith/api/"; } }
         private const string Clave = "CLAVE_API_AQUI";
         private const int EsperaMs = 6000;
 
