@@ -7,5 +7,6 @@ namespace Edith
         /// compile time.
         /// </summary>
         public const string Version = "2.5.3";
+        public const string Empresa = "Soporte técnico";
     }
 }
