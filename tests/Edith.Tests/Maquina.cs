@@ -15,6 +15,8 @@ namespace Edith.Tests
     {
         public readonly Dictionary<string, List<Fila>> Datos = new Dictionary<string, List<Fila>>();
         public bool Cancelar;
+        public string CancelarEn = "-";
+        public readonly List<string> Estados = new List<string>();
 
         public void Agregar(Fila f)
         {
@@ -29,7 +31,7 @@ namespace Edith.Tests
             f.Nivel = nivel;
         }
 
-        public void Estado(string texto) { }
+        public void Estado(string texto) { Estados.Add(texto); Cancelar |= texto.StartsWith(CancelarEn); }
         public void Progreso(double valor) { }
         public bool Cancelado { get { return Cancelar; } }
     }

@@ -47,7 +47,9 @@ namespace Edith.Tests
             Assert.Equal("Intel Core de 8.ª generación (Kaby Lake R)", m.Val("cpu", "Generación"));
             Assert.Equal("2017", m.Val("cpu", "Lanzamiento"));
             Assert.True(Servidor.EnviarMemorias(m.Esc));
-            Assert.Contains("\"modelo\":\"Intel Core i5-8250U\"", File.ReadAllText(Path.Combine(dir, "estado.json")));
+            var guardado = File.ReadAllText(Path.Combine(dir, "estado.json"));
+            Assert.Contains("\"parte\":\"M471A1K43CB1-CTD\"", guardado);
+            Assert.Contains("\"modelo\":\"Intel Core i5-8250U\"", guardado);
         }
 
         [Fact]
