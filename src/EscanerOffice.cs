@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace Edith
 {
@@ -98,16 +97,8 @@ namespace Edith
         /// <summary>Valor de la configuración de Click-to-Run; null si no hay dato.</summary>
         private static string ValorClickToRun(string nombre)
         {
-            try
-            {
-                using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (var k = hklm.OpenSubKey(ClaveClickToRun))
-                {
-                    var v = k == null ? null : k.GetValue(nombre);
-                    return v == null ? null : v.ToString();
-                }
-            }
-            catch { return null; }
+            var v = Registro(ClaveClickToRun, nombre);
+            return v == null ? null : v.ToString();
         }
     }
 }
