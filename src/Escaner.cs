@@ -215,9 +215,10 @@ namespace Edith
                 {
                     Thread.Sleep(500);
                     var o = Wmi.Uno(clase, null, filtro);
-                    if (Wmi.D(o, "PercentProcessorPerformance") > pct)
+                    double p = Wmi.D(o, "PercentProcessorPerformance");
+                    if (p > pct)
                     {
-                        pct = Wmi.D(o, "PercentProcessorPerformance");
+                        pct = p;
                         carga = Wmi.D(o, "PercentProcessorUtility");
                     }
                 }

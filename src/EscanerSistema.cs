@@ -120,8 +120,8 @@ namespace Edith
             if (!tpm2) fallas.Add("sin TPM 2.0");
             if (!sbActivo) fallas.Add("sin UEFI con Secure Boot");
             if (RamInfo == null || RamInfo.TotalGB < 4) fallas.Add(RamInfo == null ? "RAM no informada" : "menos de 4 GB de RAM");
-            var internos = Discos.Where(x => !x.Externo).ToList();
-            var disco = internos.FirstOrDefault(x => x.Numero == DiscoSistema()) ?? internos.FirstOrDefault();
+            // Discos pone primero los internos y entre ellos el del sistema
+            var disco = Discos.FirstOrDefault(x => !x.Externo);
             if (disco == null || disco.GB < 64) fallas.Add(disco == null ? "disco no informado" : "disco de menos de 64 GB");
             Agregar("so", g, "Actualizar a Windows 11", fallas.Count == 0 ? "Compatible: cumple los requisitos de Windows 11" : "No compatible: " + string.Join(", ", fallas),
                 fallas.Count == 0 ? "ok" : "warn");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Microsoft.Win32;
 using Xunit;
 
 // El sustituto de WMI y los catálogos de Escaner son de todo el proceso: las pruebas van de a una.
@@ -77,6 +78,26 @@ namespace Edith.Tests
             m.Esc.Escanear(m.R);
             m.Inf = new Informe(m.R.Datos, m.Esc, Orden, Orden.ToDictionary(x => x, x => new[] { x.ToUpperInvariant(), "" }));
             return m;
+        }
+
+        /// <summary>
+        /// Crea la clave de HKLM (el registro propio de Mono) con sus valores; al desecharla borra
+        /// la primera clave de la ruta que no existía, con todo lo de abajo.
+        /// </summary>
+        public static IDisposable Registro(string ruta, Action<RegistryKey> valores)
+        {
+            var partes = ruta.Split('\\');
+            var creada = Enumerable.Range(1, partes.Length).Select(i => string.Join("\\", partes, 0, i))
+                .FirstOrDefault(p => { using (var k = Registry.LocalMachine.OpenSubKey(p)) return k == null; });
+            using (var k = Registry.LocalMachine.CreateSubKey(ruta)) valores(k);
+            return new Borrar(() => { if (creada != null) Registry.LocalMachine.DeleteSubKeyTree(creada); });
+        }
+
+        private class Borrar : IDisposable
+        {
+            private readonly Action accion;
+            public Borrar(Action accion) { this.accion = accion; }
+            public void Dispose() { accion(); }
         }
 
         public Fila Fila(string tab, string prop)

@@ -1,5 +1,4 @@
 using System.Linq;
-using Microsoft.Win32;
 using Xunit;
 
 namespace Edith.Tests
@@ -14,19 +13,13 @@ namespace Edith.Tests
         [InlineData(null, "", "No instalado", null, null)]
         public void LaTarjetaYLasRecomendacionesDeOfficeSiguenASusLicencias(string ids, string licencias, string chip, string producto, string rec)
         {
-            const string ruta = @"SOFTWARE\Microsoft\Office\ClickToRun\Configuration";
-            // la primera clave que falta (HKLM\SOFTWARE siempre existe) se crea y se borra con todo lo de abajo
-            var creada = ids == null ? null : Enumerable.Range(2, 4).Select(i => string.Join(@"\", ruta.Split('\\').Take(i)))
-                .FirstOrDefault(p => { using (var k = Registry.LocalMachine.OpenSubKey(p)) return k == null; });
-            try
+            using (ids == null ? null : Maquina.Registro(@"SOFTWARE\Microsoft\Office\ClickToRun\Configuration", k =>
             {
-                if (ids != null)
-                    using (var k = Registry.LocalMachine.CreateSubKey(ruta))
-                    {
-                        k.SetValue("ProductReleaseIds", ids);
-                        k.SetValue("VersionToReport", "16.0.17328.20184");
-                        k.SetValue("UpdatesEnabled", chip == "Activado" ? "True" : "False");
-                    }
+                k.SetValue("ProductReleaseIds", ids);
+                k.SetValue("VersionToReport", "16.0.17328.20184");
+                k.SetValue("UpdatesEnabled", chip == "Activado" ? "True" : "False");
+            }))
+            {
                 var m = Maquina.Escanear("notebook", "[root\\cimv2 SoftwareLicensingProduct]\n" + string.Concat(licencias.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries)
                     .Select(l => "[root\\cimv2 SoftwareLicensingProduct]\nApplicationId = 0ff1ce15-a989-479d-af46-f275c6370663\nPartialProductKey = ABCDE\nName = "
                         + l.Split('=')[0] + "\nLicenseStatus = " + l.Split('=')[1] + "\n")));
@@ -44,10 +37,6 @@ namespace Edith.Tests
                     Assert.Equal("Visio LTSC Profesional 2021", m.Val("office", "Producto 2"));
                     Assert.Equal("warn", m.R.Datos["office"].Where(f => f.Prop == "Activación").ElementAt(1).Nivel);
                 }
-            }
-            finally
-            {
-                if (creada != null) Registry.LocalMachine.DeleteSubKeyTree(creada);
             }
         }
     }

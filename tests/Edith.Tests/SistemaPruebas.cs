@@ -11,14 +11,8 @@ namespace Edith.Tests
         [Fact]
         public void UnWindows10CompatibleRecomiendaActualizarAWindows11()
         {
-            const string clave = @"SYSTEM\CurrentControlSet\Control\SecureBoot\State";
-            string creada = null; // la primera clave que no existía: se borra al terminar
-            var partes = clave.Split('\\');
-            for (int i = 1; creada == null && i <= partes.Length; i++)
-                using (var k = Registry.LocalMachine.OpenSubKey(string.Join("\\", partes, 0, i))) if (k == null) creada = string.Join("\\", partes, 0, i);
-            try
+            using (Maquina.Registro(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State", k => k.SetValue("UEFISecureBootEnabled", 1, RegistryValueKind.DWord)))
             {
-                using (var k = Registry.LocalMachine.CreateSubKey(clave)) k.SetValue("UEFISecureBootEnabled", 1, RegistryValueKind.DWord);
                 var m = Maquina.Escanear("notebook");
                 Assert.Equal("88 %", m.Val("bat", "Vida útil restante"));
                 Assert.Equal("ok", m.Nivel("bat", "Diagnóstico del cargador"));
@@ -34,7 +28,6 @@ namespace Edith.Tests
                 Assert.Equal("Protegido", s.C);
                 Assert.Equal("Secure Boot activo · TPM 2.0", s.P);
             }
-            finally { if (creada != null) Registry.LocalMachine.DeleteSubKeyTree(creada); }
         }
 
         [Fact]
