@@ -289,7 +289,7 @@ namespace Edith
             var l = datos[tab];
             lock (l) copia = l.ToList();
             if (copia.Count == 0)
-                panelTab.Children.Add(Tx(escaneando ? "Analizando..." : "Sin datos todavía. Presione «Iniciar escaneo» para analizar el equipo.", 14, "TextoSec"));
+                panelTab.Children.Add(Tx(escaneando ? "Analizando..." : esc != null ? "El escaneo no encontró datos para esta sección." : "Sin datos todavía. Presione «Iniciar escaneo» para analizar el equipo.", 14, "TextoSec"));
             foreach (var f in copia) AgregarVista(f);
             return panelTab;
         }

@@ -147,7 +147,7 @@ namespace Edith
                 if (w.Length > 0 && vistas.Add(w.ToUpperInvariant())) pal.Add(w);
             }
             // ...y prefijos ("K57" + "K57CA" -> "K57CA")
-            var limpio = pal.Where(w => w.Length < 5 ||
+            var limpio = pal.Where(w => w.Length >= 5 ||
                 !pal.Any(p => p != w && p.Length > w.Length && p.ToUpperInvariant().StartsWith(w.ToUpperInvariant())));
             return string.Join(" ", limpio).Trim();
         }

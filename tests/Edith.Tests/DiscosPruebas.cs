@@ -89,5 +89,12 @@ namespace Edith.Tests
             var m = Maquina.Escanear("notebook", "[root\\cimv2 Win32_ComputerSystem]\nManufacturer = HP\nModel = HP ProBook 440 G5");
             Assert.Equal("HP ProBook 440 G5", m.Tarjeta("Placa madre").P);
         }
+
+        [Fact]
+        public void ElModeloDescartaLaPalabraCortaQueEsPrefijoDeOtra()
+        {
+            var m = Maquina.Escanear("notebook", "[root\\cimv2 Win32_ComputerSystem]\nManufacturer = ASUSTeK COMPUTER INC.\nModel = K57 K57CA");
+            Assert.Equal("K57CA", m.Val("placa", "Modelo del equipo"));
+        }
     }
 }
