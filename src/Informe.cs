@@ -89,7 +89,8 @@ namespace Edith {
                 if(vig.Nivel == "antiguo") ev["cpu"] = new Evaluacion { N = "bad", T = "Insuficiente", V = "Generación antigua", D = "Procesador de una generación antigua: es la principal limitación del equipo." };
                 else if(vig.Nivel == "intermedio") ev["cpu"] = new Evaluacion { N = "warn", T = "Justo", V = "Generación intermedia", D = "Cumple para uso de oficina, pero ya no es de las últimas generaciones." };
                 else ev["cpu"] = new Evaluacion { N = "ok", T = "Suficiente", V = "Generación actual", D = "Procesador de generación actual: rendimiento adecuado." };
-            } else {
+            } else if(cpu == null) ev["cpu"] = new Evaluacion { N = "info", T = "Sin datos", V = "—", D = "No se pudo evaluar el procesador." };
+            else {
                 if(cpu != null && (cpu.Entrada || antiguedad >= 10)) ev["cpu"] = new Evaluacion { N = "bad", T = "Insuficiente", V = cpu.Entrada ? "Gama de entrada" : "≈ " + antiguedad + " años", D = "Procesador lento para el uso actual: es la principal limitación del equipo." };
                 else if(nucleos <= 2 || antiguedad >= 7) ev["cpu"] = new Evaluacion { N = "warn", T = "Justo", V = nucleos <= 2 ? nucleos + " núcleos" : "≈ " + antiguedad + " años", D = nucleos <= 2 ? "Gama de entrada: puede sentirse lento con varios programas abiertos." : "Procesador con varios años: cumple, pero ya se nota más lento que uno actual." };
                 else ev["cpu"] = new Evaluacion { N = "ok", T = "Suficiente", V = nucleos + " núcleos", D = "Rendimiento adecuado para uso de oficina." };
@@ -225,7 +226,7 @@ namespace Edith {
             string cpuMod = Rx.Rep(Rx.Rep(Val("cpu", "Modelo"), @"\(R\)|\(TM\)|\bCPU\b|@.*$|with Radeon.*$", ""), @"\s+", " ").Trim();
             string turbo = Lvl("cpu", "Velocidad turbo (medida)");
             string cpuGen = Rx.Rep(Rx.Rep(Val("cpu", "Generación"), "^Intel Core de ", ""), "^AMD ", "");
-            card("Procesador", turbo == "warn" ? "Turbo limitado" : "Correcto", turbo == "warn" ? "warn" : "ok", cpuMod,
+            card("Procesador", esc.CpuInfo == null ? "Sin datos" : turbo == "warn" ? "Turbo limitado" : "Correcto", esc.CpuInfo == null ? "info" : turbo == "warn" ? "warn" : "ok", cpuMod,
                 cpuGen + " · " + Val("cpu", "Núcleos / Hilos") + " · " + Val("cpu", "Velocidad base"));
 
             // --- Memoria RAM ---

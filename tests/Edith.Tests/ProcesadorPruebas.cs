@@ -95,5 +95,14 @@ namespace Edith.Tests
             Assert.Equal("procesador", m.Esc.CpuInfo.Vigencia.Accion);
             Assert.Contains("Cambiar el procesador", m.Recomendaciones());
         }
+
+        [Fact]
+        public void SinDatosDelProcesadorNoLoCalifica()
+        {
+            var m = Maquina.Escanear("escritorio", "[root\\cimv2 Win32_Processor]\n");
+            Assert.Equal("info", m.Inf.Evaluar()["cpu"].N);
+            Assert.Equal("Sin datos", m.Tarjeta("Procesador").C);
+            Assert.DoesNotContain(m.Inf.Recomendar(m.Inf.Evaluar()), x => x.D.Contains("procesador"));
+        }
     }
 }
