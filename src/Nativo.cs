@@ -1,8 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows;
-using System.Windows.Controls;
-using System.Xml.Serialization;
 
 namespace Edith
 {
