@@ -29,7 +29,7 @@ namespace Edith
             r.Method = metodo;
             r.Timeout = EsperaMs;
             r.ReadWriteTimeout = EsperaMs;
-            r.UserAgent = "EDITH/2.5.3";
+            r.UserAgent = "EDITH/" + Info.Version;
             r.Headers["X-Edith-Clave"] = Clave;
             if (json != null)
             {
@@ -173,7 +173,7 @@ namespace Edith
             {
                 // The body is built by hand, so every string value must pass through Json() to
                 // stay valid.
-                StringBuilder sb = new StringBuilder("{\"version\":" + Json("2.5.3") + ",\"modulos\":[");
+                StringBuilder sb = new StringBuilder("{\"version\":" + Json(Info.Version) + ",\"modulos\":[");
                 int n = 0;
                 foreach (InfoModulo m in esc.ModulosRam)
                 {
@@ -243,7 +243,7 @@ namespace Edith
                           ",\"detecto\":" + Json(detecto) + ",\"marca_bios\":" + Json(marcaBios) +
                           ",\"marca_propuesta\":" + Json(marcaCorrecta) +
                           ",\"comentario\":" + Json(comentario) + ",\"clave_tecnico\":" + Json(claveTecnico) +
-                          ",\"version\":" + Json("2.5.3") + "}";
+                          ",\"version\":" + Json(Info.Version) + "}";
             string resp = Pedir("POST", "reportar.php", json);
             // A reply without "ok":true is treated as a rejection and its "error" message is
             // raised to the caller.
