@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Threading;
 
 namespace Edith
 {
@@ -15,7 +14,7 @@ namespace Edith
         {
             var app = new Application();
             app.ShutdownMode = ShutdownMode.OnMainWindowClose;
-            DispatcherUnhandledExceptionEventHandler ih = (s, e) =>
+            app.DispatcherUnhandledException += (s, e) =>
             {
                 MessageBox.Show("Ocurrió un error inesperado:\n\n" + e.Exception.Message, "E.D.I.T.H.",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -23,7 +22,6 @@ namespace Edith
                 // shows a warning instead of closing the app.
                 e.Handled = true;
             };
-            app.DispatcherUnhandledException += ih;
             try
             {
                 var principal = new Principal();
