@@ -5,9 +5,9 @@ namespace Edith
     /// </summary>
     public class Evaluacion
     {
-        public string N;
-        public string T;
-        public string V;
-        public string D;
+        public string Nivel;
+        public string Titulo;
+        public string Valor;
+        public string Detalle;
     }
 }

@@ -60,9 +60,9 @@ namespace Edith {
             // --- Memoria RAM ---
             double gb = esc.RamInfo != null ? esc.RamInfo.TotalGB : 0;
             string gbStr = string.Format("{0:N0} GB", gb);
-            if(gb >= 15.5) ev["ram"] = new Evaluacion { N = "ok", T = "Suficiente", V = gbStr, D = "Suficiente para uso de oficina con varios programas abiertos." };
-            else if(gb >= 7.5) ev["ram"] = new Evaluacion { N = "warn", T = "Justa", V = gbStr, D = "Alcanza para tareas básicas; con varias pestañas, Office y Teams se pone lenta." };
-            else ev["ram"] = new Evaluacion { N = "bad", T = "Insuficiente", V = gbStr, D = "Muy poca memoria para Windows 11 y Office: el equipo se pondrá lento con frecuencia." };
+            if(gb >= 15.5) ev["ram"] = new Evaluacion { Nivel = "ok", Titulo = "Suficiente", Valor = gbStr, Detalle = "Suficiente para uso de oficina con varios programas abiertos." };
+            else if(gb >= 7.5) ev["ram"] = new Evaluacion { Nivel = "warn", Titulo = "Justa", Valor = gbStr, Detalle = "Alcanza para tareas básicas; con varias pestañas, Office y Teams se pone lenta." };
+            else ev["ram"] = new Evaluacion { Nivel = "bad", Titulo = "Insuficiente", Valor = gbStr, Detalle = "Muy poca memoria para Windows 11 y Office: el equipo se pondrá lento con frecuencia." };
 
             // --- Disco del sistema ---
             int numSis = Escaner.DiscoSistema();
@@ -71,14 +71,14 @@ namespace Edith {
             LibreC = Escaner.LibreC();
             if(d != null) {
                 string dgb = d.GB >= 1000 ? string.Format("{0:N1} TB", d.GB / 1000.0) : string.Format("{0:N0} GB", d.GB);
-                if(d.Tipo == "HDD") ev["disco"] = new Evaluacion { N = "bad", T = "Insuficiente", V = "Disco mecánico " + dgb, D = "Los discos mecánicos son la causa más común de lentitud: arranque y programas lentos." };
-                else if(d.GB < 230) ev["disco"] = new Evaluacion { N = "warn", T = "Justo", V = "SSD " + dgb, D = "Disco rápido, pero de poca capacidad: se llena con facilidad." };
-                else if(LibreC >= 0 && LibreC < 15) ev["disco"] = new Evaluacion { N = "warn", T = "Justo", V = "SSD " + dgb, D = "Disco rápido, pero con solo " + LibreC + " % de espacio libre." };
+                if(d.Tipo == "HDD") ev["disco"] = new Evaluacion { Nivel = "bad", Titulo = "Insuficiente", Valor = "Disco mecánico " + dgb, Detalle = "Los discos mecánicos son la causa más común de lentitud: arranque y programas lentos." };
+                else if(d.GB < 230) ev["disco"] = new Evaluacion { Nivel = "warn", Titulo = "Justo", Valor = "SSD " + dgb, Detalle = "Disco rápido, pero de poca capacidad: se llena con facilidad." };
+                else if(LibreC >= 0 && LibreC < 15) ev["disco"] = new Evaluacion { Nivel = "warn", Titulo = "Justo", Valor = "SSD " + dgb, Detalle = "Disco rápido, pero con solo " + LibreC + " % de espacio libre." };
                 else {
                     string tipo = (d.Bus == "NVMe" || Rx.Es(d.Enlace, "PCIe|NVMe")) ? "Disco rápido (NVMe)" : "Disco rápido (SSD)";
-                    ev["disco"] = new Evaluacion { N = "ok", T = "Suficiente", V = "SSD " + dgb, D = tipo + " y con buena capacidad." };
+                    ev["disco"] = new Evaluacion { Nivel = "ok", Titulo = "Suficiente", Valor = "SSD " + dgb, Detalle = tipo + " y con buena capacidad." };
                 }
-            } else ev["disco"] = new Evaluacion { N = "info", T = "Sin datos", V = "—", D = "No se pudo evaluar el disco del sistema." };
+            } else ev["disco"] = new Evaluacion { Nivel = "info", Titulo = "Sin datos", Valor = "—", Detalle = "No se pudo evaluar el disco del sistema." };
 
             // --- Procesador ---
             var cpu = esc.CpuInfo;
@@ -86,14 +86,14 @@ namespace Edith {
             int nucleos = cpu != null ? cpu.Nucleos : 0;
             var vig = cpu != null ? cpu.Vigencia : null;
             if(vig != null) {
-                if(vig.Nivel == "antiguo") ev["cpu"] = new Evaluacion { N = "bad", T = "Insuficiente", V = "Generación antigua", D = "Procesador de una generación antigua: es la principal limitación del equipo." };
-                else if(vig.Nivel == "intermedio") ev["cpu"] = new Evaluacion { N = "warn", T = "Justo", V = "Generación intermedia", D = "Cumple para uso de oficina, pero ya no es de las últimas generaciones." };
-                else ev["cpu"] = new Evaluacion { N = "ok", T = "Suficiente", V = "Generación actual", D = "Procesador de generación actual: rendimiento adecuado." };
-            } else if(cpu == null) ev["cpu"] = new Evaluacion { N = "info", T = "Sin datos", V = "—", D = "No se pudo evaluar el procesador." };
+                if(vig.Nivel == "antiguo") ev["cpu"] = new Evaluacion { Nivel = "bad", Titulo = "Insuficiente", Valor = "Generación antigua", Detalle = "Procesador de una generación antigua: es la principal limitación del equipo." };
+                else if(vig.Nivel == "intermedio") ev["cpu"] = new Evaluacion { Nivel = "warn", Titulo = "Justo", Valor = "Generación intermedia", Detalle = "Cumple para uso de oficina, pero ya no es de las últimas generaciones." };
+                else ev["cpu"] = new Evaluacion { Nivel = "ok", Titulo = "Suficiente", Valor = "Generación actual", Detalle = "Procesador de generación actual: rendimiento adecuado." };
+            } else if(cpu == null) ev["cpu"] = new Evaluacion { Nivel = "info", Titulo = "Sin datos", Valor = "—", Detalle = "No se pudo evaluar el procesador." };
             else {
-                if(cpu != null && (cpu.Entrada || antiguedad >= 10)) ev["cpu"] = new Evaluacion { N = "bad", T = "Insuficiente", V = cpu.Entrada ? "Gama de entrada" : "≈ " + antiguedad + " años", D = "Procesador lento para el uso actual: es la principal limitación del equipo." };
-                else if(nucleos <= 2 || antiguedad >= 7) ev["cpu"] = new Evaluacion { N = "warn", T = "Justo", V = nucleos <= 2 ? nucleos + " núcleos" : "≈ " + antiguedad + " años", D = nucleos <= 2 ? "Gama de entrada: puede sentirse lento con varios programas abiertos." : "Procesador con varios años: cumple, pero ya se nota más lento que uno actual." };
-                else ev["cpu"] = new Evaluacion { N = "ok", T = "Suficiente", V = nucleos + " núcleos", D = "Rendimiento adecuado para uso de oficina." };
+                if(cpu != null && (cpu.Entrada || antiguedad >= 10)) ev["cpu"] = new Evaluacion { Nivel = "bad", Titulo = "Insuficiente", Valor = cpu.Entrada ? "Gama de entrada" : "≈ " + antiguedad + " años", Detalle = "Procesador lento para el uso actual: es la principal limitación del equipo." };
+                else if(nucleos <= 2 || antiguedad >= 7) ev["cpu"] = new Evaluacion { Nivel = "warn", Titulo = "Justo", Valor = nucleos <= 2 ? nucleos + " núcleos" : "≈ " + antiguedad + " años", Detalle = nucleos <= 2 ? "Gama de entrada: puede sentirse lento con varios programas abiertos." : "Procesador con varios años: cumple, pero ya se nota más lento que uno actual." };
+                else ev["cpu"] = new Evaluacion { Nivel = "ok", Titulo = "Suficiente", Valor = nucleos + " núcleos", Detalle = "Rendimiento adecuado para uso de oficina." };
             }
 
             return ev;
@@ -101,14 +101,14 @@ namespace Edith {
 
         public List<Recomendacion> Recomendar(Dictionary<string, Evaluacion> ev) {
             var rec = new List<Recomendacion>();
-            Action<int, string, string> add = (pri, tit, det) => rec.Add(new Recomendacion { P = pri, T = tit, D = det });
+            Action<int, string, string> add = (pri, tit, det) => rec.Add(new Recomendacion { Prioridad = pri, Titulo = tit, Detalle = det });
             var diag = new List<string>();
             int diagP = 9;
 
             // --- Memoria ---
             var R = esc.RamInfo;
-            if(R != null && ev["ram"].N != "ok") {
-                int pri = ev["ram"].N == "bad" ? 1 : 2;
+            if(R != null && ev["ram"].Nivel != "ok") {
+                int pri = ev["ram"].Nivel == "bad" ? 1 : 2;
                 int objetivo = 16;
                 if(R.MaxGB > 0 && R.MaxGB < objetivo) objetivo = (int)R.MaxGB;
                 string tipo = (R.Tipo + " " + R.Formato).Trim();
@@ -145,9 +145,9 @@ namespace Edith {
                 add(2, "Reubicar los módulos de memoria", "Ambos módulos están en el mismo canal: moverlos a ranuras de distinto canal duplica el ancho de banda.");
 
             // --- Disco ---
-            if(ev["disco"].N == "bad")
+            if(ev["disco"].Nivel == "bad")
                 add(1, "Cambiar el disco por un SSD", "Es la mejora que más acelera un equipo: el arranque y la apertura de programas pasan de minutos a segundos.");
-            else if(ev["disco"].N == "warn") {
+            else if(ev["disco"].Nivel == "warn") {
                 if(LibreC >= 0 && LibreC < 15)
                     add(LibreC < 8 ? 1 : 2, "Liberar espacio en el disco", "Queda solo " + LibreC + " % libre en C:. Con poco espacio, Windows se pone lento y no puede actualizarse.");
                 else
@@ -165,8 +165,8 @@ namespace Edith {
                 else if(pv.Nivel == "antiguo") { diag.Add(pv.Accion == "notebook" ? "el procesador es de una generación antigua y en un notebook no se puede cambiar" : "el procesador es de una generación antigua y la placa no admite uno actual"); diagP = Math.Min(diagP, 2); }
                 else if(pv.Nivel == "intermedio") { diag.Add(esc.CpuInfo.Portatil ? "el procesador ya no es de las últimas generaciones y en un notebook no se puede cambiar" : "el procesador ya no es de las últimas generaciones y en esta placa la mejora de procesador es poca"); diagP = Math.Min(diagP, 3); }
             }
-            else if(ev["cpu"].N == "bad") { diag.Add("el procesador es lento para el uso actual y no se puede cambiar"); diagP = Math.Min(diagP, 2); }
-            else if(ev["cpu"].N == "warn") { diag.Add(esc.CpuInfo != null && esc.CpuInfo.Nucleos <= 2 ? "el procesador es de gama de entrada (" + esc.CpuInfo.Nucleos + " núcleos) y no se puede cambiar" : "el procesador ya tiene varios años"); diagP = Math.Min(diagP, 3); }
+            else if(ev["cpu"].Nivel == "bad") { diag.Add("el procesador es lento para el uso actual y no se puede cambiar"); diagP = Math.Min(diagP, 2); }
+            else if(ev["cpu"].Nivel == "warn") { diag.Add(esc.CpuInfo != null && esc.CpuInfo.Nucleos <= 2 ? "el procesador es de gama de entrada (" + esc.CpuInfo.Nucleos + " núcleos) y no se puede cambiar" : "el procesador ya tiene varios años"); diagP = Math.Min(diagP, 3); }
 
             { var n = Lvl("placa", "Antigüedad estimada");
               if(n == "warn" || n == "bad") { Match x; if(Rx.M(Val("placa", "Antigüedad estimada"), @"(\d+)\s*años", out x)) { diag.Add("la plataforma tiene cerca de " + x.Groups[1].Value + " años"); diagP = Math.Min(diagP, 3); } } }
@@ -214,12 +214,12 @@ namespace Edith {
 
             if(diag.Count > 0) add(Math.Max(2, diagP), diagP <= 2 ? "Planificar la renovación del equipo" : "Evaluar la renovación del equipo a mediano plazo", Mayus(string.Join("; ", diag)) + ".");
 
-            return rec.OrderBy(x => x.P).ToList();
+            return rec.OrderBy(x => x.Prioridad).ToList();
         }
 
         public List<TarjetaInforme> Tarjetas() {
             var t = new List<TarjetaInforme>();
-            Action<string, string, string, string, string> card = (tit, chip, niv, pri, det) => t.Add(new TarjetaInforme { T = tit, C = chip, N = niv, P = pri, D = det });
+            Action<string, string, string, string, string> card = (tit, chip, niv, pri, det) => t.Add(new TarjetaInforme { Titulo = tit, Chip = chip, Nivel = niv, Principal = pri, Detalle = det });
             Match m;
 
             // --- Procesador ---
@@ -323,8 +323,8 @@ namespace Edith {
             var rec = Recomendar(ev);
             var card = Tarjetas();
 
-            int conAccion = rec.Count(x => x.P == 1), conMejora = rec.Count(x => x.P == 2);
-            int okCount = card.Count(x => x.N == "ok"), issues = card.Count(x => x.N == "warn" || x.N == "bad");
+            int conAccion = rec.Count(x => x.Prioridad == 1), conMejora = rec.Count(x => x.Prioridad == 2);
+            int okCount = card.Count(x => x.Nivel == "ok"), issues = card.Count(x => x.Nivel == "warn" || x.Nivel == "bad");
             string cls, emo, titulo, txt;
             if(conAccion > 0) { cls = "bd"; emo = "⛔"; titulo = "Requiere atención"; txt = "Se encontraron problemas que conviene resolver pronto para evitar fallas, lentitud o riesgos de seguridad."; }
             else if(conMejora > 0) { cls = "wn"; emo = "⚠\uFE0F"; titulo = "Requiere algunas acciones"; txt = "El equipo funciona, pero hay puntos que conviene atender para mantener su rendimiento y seguridad."; }
@@ -348,11 +348,11 @@ namespace Edith {
             sb.Append("<h3>¿Es suficiente para el uso diario?</h3><div class=\"perf\">");
             foreach(var par in new[] { new[] { "ram", "Memoria RAM" }, new[] { "disco", "Disco" }, new[] { "cpu", "Procesador" } }) {
                 var d = ev[par[0]];
-                string color3 = d.N == "ok" ? "#15803D" : d.N == "warn" ? "#B45309" : d.N == "bad" ? "#DC2626" : "#9CA3AF";
-                int seg = d.N == "ok" ? 3 : d.N == "warn" ? 2 : d.N == "bad" ? 1 : 0;
+                string color3 = d.Nivel == "ok" ? "#15803D" : d.Nivel == "warn" ? "#B45309" : d.Nivel == "bad" ? "#DC2626" : "#9CA3AF";
+                int seg = d.Nivel == "ok" ? 3 : d.Nivel == "warn" ? 2 : d.Nivel == "bad" ? 1 : 0;
                 var segmentos = new StringBuilder();
                 for(int j = 1; j <= 3; j++) segmentos.Append(j <= seg ? "<i style=\"background:" + color3 + "\"></i>" : "<i></i>");
-                sb.Append("<div class=\"pf\"><small>" + par[1] + "</small><div class=\"v " + d.N + "\">" + H(d.T) + " · " + H(d.V) + "</div><div class=\"barra\">" + segmentos + "</div><div class=\"d\">" + H(d.D) + "</div></div>");
+                sb.Append("<div class=\"pf\"><small>" + par[1] + "</small><div class=\"v " + d.Nivel + "\">" + H(d.Titulo) + " · " + H(d.Valor) + "</div><div class=\"barra\">" + segmentos + "</div><div class=\"d\">" + H(d.Detalle) + "</div></div>");
             }
             sb.Append("</div>");
 
@@ -360,14 +360,14 @@ namespace Edith {
             if(rec.Count == 0) sb.Append("<div class=\"rec\"><div class=\"n\">✓</div><div><b>Sin acciones pendientes</b><span>Mantener Windows, Office y el antivirus actualizados.</span></div></div>");
             int nRec = 1;
             foreach(var r in rec) {
-                string chip = r.P == 1 ? "<span class=\"chip c-bad\">Urgente</span>" : r.P == 2 ? "<span class=\"chip c-warn\">Recomendado</span>" : "<span class=\"chip c-ok\">Sugerido</span>";
-                sb.Append("<div class=\"rec\"><div class=\"n\">" + nRec + "</div><div><b>" + H(r.T) + "</b><span>" + H(r.D) + "</span></div>" + chip + "</div>");
+                string chip = r.Prioridad == 1 ? "<span class=\"chip c-bad\">Urgente</span>" : r.Prioridad == 2 ? "<span class=\"chip c-warn\">Recomendado</span>" : "<span class=\"chip c-ok\">Sugerido</span>";
+                sb.Append("<div class=\"rec\"><div class=\"n\">" + nRec + "</div><div><b>" + H(r.Titulo) + "</b><span>" + H(r.Detalle) + "</span></div>" + chip + "</div>");
                 nRec++;
             }
 
             sb.Append("<h3>Resumen por componente</h3><div class=\"grid\">");
             foreach(var tj in card)
-                sb.Append("<div class=\"card\"><div class=\"t\"><small>" + H(tj.T) + "</small><span class=\"chip c-" + tj.N + "\">" + H(tj.C) + "</span></div><div class=\"p\">" + H(tj.P) + "</div><div class=\"d\">" + H(tj.D) + "</div></div>");
+                sb.Append("<div class=\"card\"><div class=\"t\"><small>" + H(tj.Titulo) + "</small><span class=\"chip c-" + tj.Nivel + "\">" + H(tj.Chip) + "</span></div><div class=\"p\">" + H(tj.Principal) + "</div><div class=\"d\">" + H(tj.Detalle) + "</div></div>");
             sb.Append("</div>");
 
             sb.Append("<div class=\"salto\"></div><h3>Detalle técnico</h3><table>");

@@ -347,11 +347,11 @@ namespace Edith
 
             // --- estado general ---
             string n, icono, titulo, txt;
-            if (rec.Any(x => x.P == 1)) { n = "bad"; icono = "\uE783"; titulo = "Requiere atención"; txt = "Se encontraron problemas que conviene resolver pronto para evitar fallas, lentitud o riesgos de seguridad."; }
-            else if (rec.Any(x => x.P == 2)) { n = "warn"; icono = "\uE7BA"; titulo = "Requiere algunas acciones"; txt = "El equipo funciona, pero hay puntos que conviene atender para mantener su rendimiento y seguridad."; }
+            if (rec.Any(x => x.Prioridad == 1)) { n = "bad"; icono = "\uE783"; titulo = "Requiere atención"; txt = "Se encontraron problemas que conviene resolver pronto para evitar fallas, lentitud o riesgos de seguridad."; }
+            else if (rec.Any(x => x.Prioridad == 2)) { n = "warn"; icono = "\uE7BA"; titulo = "Requiere algunas acciones"; txt = "El equipo funciona, pero hay puntos que conviene atender para mantener su rendimiento y seguridad."; }
             else { n = "ok"; icono = "\uE930"; titulo = "En buen estado"; txt = "No se encontraron problemas importantes. Se recomienda mantener las actualizaciones al día."; }
             var c = Pal(n);
-            int buenas = tarjetas.Count(x => x.N == "ok"), revisar = tarjetas.Count(x => x.N == "warn" || x.N == "bad");
+            int buenas = tarjetas.Count(x => x.Nivel == "ok"), revisar = tarjetas.Count(x => x.Nivel == "warn" || x.Nivel == "bad");
             var chips = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
             chips.Children.Add(Chip(buenas + " en buen estado", "ok"));
             if (revisar > 0) chips.Children.Add(Chip(revisar + " por revisar", "warn"));
@@ -373,11 +373,11 @@ namespace Edith
             foreach (var par in new[] { new[] { "ram", "Memoria RAM" }, new[] { "disco", "Disco" }, new[] { "cpu", "Procesador" } })
             {
                 var d = ev[par[0]];
-                var cd = Pal(d.N);
-                int seg = d.N == "ok" ? 3 : d.N == "warn" ? 2 : d.N == "bad" ? 1 : 0;
+                var cd = Pal(d.Nivel);
+                int seg = d.Nivel == "ok" ? 3 : d.Nivel == "warn" ? 2 : d.Nivel == "bad" ? 1 : 0;
                 var s = new StackPanel();
                 s.Children.Add(Tx(par[1].ToUpper(), 11, "TextoSec", true));
-                var v = Tx(d.T + " · " + d.V, 15, cd[0], true);
+                var v = Tx(d.Titulo + " · " + d.Valor, 15, cd[0], true);
                 v.Margin = new Thickness(0, 4, 0, 4);
                 s.Children.Add(v);
                 var segmentos = new UniformGrid { Columns = 3, Margin = new Thickness(0, 2, 0, 8) };
@@ -389,7 +389,7 @@ namespace Edith
                     segmentos.Children.Add(b);
                 }
                 s.Children.Add(segmentos);
-                s.Children.Add(Tx(d.D, 13, "TextoSec"));
+                s.Children.Add(Tx(d.Detalle, 13, "TextoSec"));
                 perf.Children.Add(Caja(s));
             }
             p.Children.Add(perf);
@@ -399,8 +399,8 @@ namespace Edith
             var lista = new StackPanel();
             if (rec.Count == 0) lista.Children.Add(FilaRec("✓", "Sin acciones pendientes", "Mantener Windows, Office y el antivirus actualizados.", null));
             for (int i = 0; i < rec.Count; i++)
-                lista.Children.Add(FilaRec((i + 1).ToString(), rec[i].T, rec[i].D,
-                    rec[i].P == 1 ? Chip("Urgente", "bad") : rec[i].P == 2 ? Chip("Recomendado", "warn") : Chip("Sugerido", "ok")));
+                lista.Children.Add(FilaRec((i + 1).ToString(), rec[i].Titulo, rec[i].Detalle,
+                    rec[i].Prioridad == 1 ? Chip("Urgente", "bad") : rec[i].Prioridad == 2 ? Chip("Recomendado", "warn") : Chip("Sugerido", "ok")));
             p.Children.Add(Caja(lista));
 
             // --- resumen por componente ---
@@ -410,17 +410,17 @@ namespace Edith
             {
                 var s = new StackPanel();
                 var cab = new DockPanel();
-                var ch = Chip(t.C, t.N);
+                var ch = Chip(t.Chip, t.Nivel);
                 DockPanel.SetDock(ch, Dock.Right);
                 cab.Children.Add(ch);
-                var tt = Tx((t.T ?? "").ToUpper(), 11, "TextoSec", true);
+                var tt = Tx((t.Titulo ?? "").ToUpper(), 11, "TextoSec", true);
                 tt.VerticalAlignment = VerticalAlignment.Center;
                 cab.Children.Add(tt);
                 s.Children.Add(cab);
-                var pr = Tx(t.P, 14, null, true);
+                var pr = Tx(t.Principal, 14, null, true);
                 pr.Margin = new Thickness(0, 6, 0, 2);
                 s.Children.Add(pr);
-                s.Children.Add(Tx(t.D, 13, "TextoSec"));
+                s.Children.Add(Tx(t.Detalle, 13, "TextoSec"));
                 grilla.Children.Add(Caja(s));
             }
             p.Children.Add(grilla);

@@ -1,12 +1,12 @@
 namespace Edith
 {
     /// <summary>
-    /// Plain data holder; P is an int, so its default is zero.
+    /// Plain data holder; Prioridad is an int, so its default is zero.
     /// </summary>
     public class Recomendacion
     {
-        public int P;
-        public string T;
-        public string D;
+        public int Prioridad;
+        public string Titulo;
+        public string Detalle;
     }
 }

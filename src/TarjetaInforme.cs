@@ -5,10 +5,10 @@ namespace Edith
     /// </summary>
     public class TarjetaInforme
     {
-        public string T;
-        public string C;
-        public string N;
-        public string P;
-        public string D;
+        public string Titulo;
+        public string Chip;
+        public string Nivel;
+        public string Principal;
+        public string Detalle;
     }
 }

@@ -16,26 +16,26 @@ namespace Edith.Tests
             Assert.Equal("X510UAR.309 (15-06-2021)", m.Val("placa", "Versión de BIOS"));
             // el año del procesador (2017) manda sobre la fecha de la BIOS
             Assert.Equal("≈ " + (DateTime.Now.Year - 2017) + " años", m.Val("placa", "Antigüedad estimada"));
-            Assert.Equal("ASUS X510UAR", m.Tarjeta("Placa madre").P);
+            Assert.Equal("ASUS X510UAR", m.Tarjeta("Placa madre").Principal);
 
             var d = m.Esc.Discos[0];
             Assert.Equal("SSD NVMe 512 GB Samsung ok", string.Join(" ", d.Tipo, d.Bus, d.Cap, d.Marca, d.Nivel));
             Assert.Null(d.Enlace); // sin cfgmgr32 no hay enlace, y el escaneo sigue
             Assert.True(m.Esc.Discos[1].Externo);
             Assert.Equal("Western Digital", m.Esc.Discos[1].Marca);
-            Assert.Equal("warn", m.Inf.Evaluar()["disco"].N);
+            Assert.Equal("warn", m.Inf.Evaluar()["disco"].Nivel);
             Assert.Contains("Liberar espacio en el disco", m.Recomendaciones());
             var t = m.Tarjeta("Almacenamiento");
-            Assert.Equal("SSD NVMe 512 GB|" + Samsung + " · vida útil 98 %", t.P + "|" + t.D);
+            Assert.Equal("SSD NVMe 512 GB|" + Samsung + " · vida útil 98 %", t.Principal + "|" + t.Detalle);
         }
 
         [Fact]
         public void EscritorioConElSistemaEnUnDiscoMecanicoYMarcasPorCatalogo()
         {
             var m = Maquina.Escanear("escritorio");
-            Assert.Equal("Gigabyte B450M DS3H", m.Tarjeta("Placa madre").P);
-            Assert.Equal("Disco mecánico 1 TB (+1)", m.Tarjeta("Almacenamiento").P);
-            Assert.Equal("bad", m.Inf.Evaluar()["disco"].N);
+            Assert.Equal("Gigabyte B450M DS3H", m.Tarjeta("Placa madre").Principal);
+            Assert.Equal("Disco mecánico 1 TB (+1)", m.Tarjeta("Almacenamiento").Principal);
+            Assert.Equal("bad", m.Inf.Evaluar()["disco"].Nivel);
             Assert.Contains("Cambiar el disco por un SSD", m.Recomendaciones());
             Assert.Equal("|Kingston", m.Esc.Discos[0].Marca + "|" + m.Esc.Discos[1].Marca);
 
@@ -87,7 +87,7 @@ namespace Edith.Tests
         public void ElFabricanteNoSeRepiteSiElModeloYaLoNombra()
         {
             var m = Maquina.Escanear("notebook", "[root\\cimv2 Win32_ComputerSystem]\nManufacturer = HP\nModel = HP ProBook 440 G5");
-            Assert.Equal("HP ProBook 440 G5", m.Tarjeta("Placa madre").P);
+            Assert.Equal("HP ProBook 440 G5", m.Tarjeta("Placa madre").Principal);
         }
 
         [Fact]

@@ -108,7 +108,7 @@ namespace Edith.Tests
 
         public string Val(string tab, string prop) { var f = Fila(tab, prop); return f != null ? f.Val : null; }
         public string Nivel(string tab, string prop) { var f = Fila(tab, prop); return f != null ? f.Nivel : null; }
-        public List<string> Recomendaciones() { return Inf.Recomendar(Inf.Evaluar()).Select(x => x.T).ToList(); }
-        public TarjetaInforme Tarjeta(string titulo) { return Inf.Tarjetas().First(x => x.T == titulo); }
+        public List<string> Recomendaciones() { return Inf.Recomendar(Inf.Evaluar()).Select(x => x.Titulo).ToList(); }
+        public TarjetaInforme Tarjeta(string titulo) { return Inf.Tarjetas().First(x => x.Titulo == titulo); }
     }
 }

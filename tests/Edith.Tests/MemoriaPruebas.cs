@@ -20,8 +20,8 @@ namespace Edith.Tests
             Assert.Equal("16 GB  (2 × 8 GB)", m.Val("ram", "Capacidad total"));
             Assert.Equal("ok", m.Nivel("ram", "Dual Channel"));
             Assert.Equal("info", m.Nivel("ram", "Frecuencia"));
-            Assert.Equal("ok", m.Inf.Evaluar()["ram"].N);
-            Assert.Equal("16 GB DDR4 · Dual Channel", m.Tarjeta("Memoria RAM").P);
+            Assert.Equal("ok", m.Inf.Evaluar()["ram"].Nivel);
+            Assert.Equal("16 GB DDR4 · Dual Channel", m.Tarjeta("Memoria RAM").Principal);
             // en un escritorio, por debajo de su velocidad nominal
             Assert.Equal("warn", m.Nivel("ram", "Perfil XMP / DOCP"));
             Assert.Contains("Activar el perfil XMP de la memoria en la BIOS", m.Recomendaciones());
@@ -35,7 +35,7 @@ namespace Edith.Tests
             var m = Maquina.Escanear("notebook", Modulos(a, b));
             Assert.Equal(dual, m.Nivel("ram", "Dual Channel"));
             Assert.Equal(frecuencia, m.Nivel("ram", "Frecuencia"));
-            Assert.Equal(tarjeta, m.Tarjeta("Memoria RAM").C);
+            Assert.Equal(tarjeta, m.Tarjeta("Memoria RAM").Chip);
         }
 
         [Fact]
@@ -45,7 +45,7 @@ namespace Edith.Tests
             Assert.Equal("warn", m.Nivel("ram", "Dual Channel"));
             Assert.Equal(1, m.Esc.RamInfo.Libres);
             Assert.Contains("Ampliar la memoria RAM a 16 GB", m.Recomendaciones());
-            Assert.Equal("SODIMM · 2400 MT/s", m.Tarjeta("Memoria RAM").D);
+            Assert.Equal("SODIMM · 2400 MT/s", m.Tarjeta("Memoria RAM").Detalle);
         }
 
         [Fact]
@@ -55,8 +55,8 @@ namespace Edith.Tests
             Assert.True(m.Esc.ModulosRam.All(x => x.Soldado));
             Assert.Equal("no", m.Esc.RamInfo.Ampliacion);
             var rec = m.Inf.Recomendar(m.Inf.Evaluar());
-            Assert.DoesNotContain(rec, x => x.T.StartsWith("Ampliar"));
-            Assert.Contains(rec, x => x.D.StartsWith("La memoria (8 GB) está soldada"));
+            Assert.DoesNotContain(rec, x => x.Titulo.StartsWith("Ampliar"));
+            Assert.Contains(rec, x => x.Detalle.StartsWith("La memoria (8 GB) está soldada"));
         }
 
         [Fact]

@@ -24,12 +24,12 @@ namespace Edith.Tests
                     .Select(l => "[root\\cimv2 SoftwareLicensingProduct]\nApplicationId = 0ff1ce15-a989-479d-af46-f275c6370663\nPartialProductKey = ABCDE\nName = "
                         + l.Split('=')[0] + "\nLicenseStatus = " + l.Split('=')[1] + "\n")));
                 var t = m.Tarjeta("Microsoft Office");
-                Assert.Equal(chip, t.C);
-                Assert.Equal(producto ?? "No instalado", t.P);
+                Assert.Equal(chip, t.Chip);
+                Assert.Equal(producto ?? "No instalado", t.Principal);
                 var recs = m.Recomendaciones().Where(x => x.Contains("Office")).ToList();
                 Assert.Equal(rec == null ? 0 : 1, recs.Count);
                 if (rec != null) Assert.Equal(rec, recs[0]);
-                if (chip == "Activado") Assert.Equal(licencias.Split('=')[0] + " · actualizaciones automáticas", t.D);
+                if (chip == "Activado") Assert.Equal(licencias.Split('=')[0] + " · actualizaciones automáticas", t.Detalle);
                 if (ids == null) Assert.False(m.R.Datos.ContainsKey("office"));
                 else Assert.Equal(chip == "Activado" ? "ok" : "warn", m.Nivel("office", "Actualizaciones automáticas"));
                 if (ids != null && ids.Contains(","))

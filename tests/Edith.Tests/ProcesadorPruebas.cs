@@ -18,9 +18,9 @@ namespace Edith.Tests
             Assert.True(c.Portatil);
             Assert.Equal(2017, c.Anio);
             Assert.Equal("notebook", c.Vigencia.Accion);
-            Assert.Equal("bad", m.Inf.Evaluar()["cpu"].N);
-            Assert.Equal("Intel Core i5-8250U", m.Tarjeta("Procesador").P);
-            Assert.StartsWith("8.ª generación · 4 / 8", m.Tarjeta("Procesador").D);
+            Assert.Equal("bad", m.Inf.Evaluar()["cpu"].Nivel);
+            Assert.Equal("Intel Core i5-8250U", m.Tarjeta("Procesador").Principal);
+            Assert.StartsWith("8.ª generación · 4 / 8", m.Tarjeta("Procesador").Detalle);
         }
 
         [Theory]
@@ -33,7 +33,7 @@ namespace Edith.Tests
                 + rendimiento + "\nPercentProcessorUtility = " + carga + "\n");
             Assert.Equal(valor.Replace(Fmt33, Fmt.GHz(3330)).Replace(Fmt16, Fmt.GHz(1620)), m.Val("cpu", "Velocidad turbo (medida)"));
             Assert.Equal(nivel, m.Nivel("cpu", "Velocidad turbo (medida)"));
-            Assert.Equal(tarjeta, m.Tarjeta("Procesador").C);
+            Assert.Equal(tarjeta, m.Tarjeta("Procesador").Chip);
             Assert.Equal(revisar, m.Recomendaciones().Contains("Revisar el plan de energía y la temperatura"));
         }
 
@@ -82,7 +82,7 @@ namespace Edith.Tests
                 var m = Maquina.Escanear("escritorio");
                 Assert.Equal("AMD Zen+", m.Val("cpu", "Generación"));
                 Assert.Equal(2024, m.Esc.CpuInfo.Anio);
-                Assert.Equal("ok", m.Inf.Evaluar()["cpu"].N);
+                Assert.Equal("ok", m.Inf.Evaluar()["cpu"].Nivel);
                 Assert.DoesNotContain("Cambiar el procesador", m.Recomendaciones());
             }
             finally { Escaner.CpusEnLinea = antes; }
@@ -100,9 +100,9 @@ namespace Edith.Tests
         public void SinDatosDelProcesadorNoLoCalifica()
         {
             var m = Maquina.Escanear("escritorio", "[root\\cimv2 Win32_Processor]\n");
-            Assert.Equal("info", m.Inf.Evaluar()["cpu"].N);
-            Assert.Equal("Sin datos", m.Tarjeta("Procesador").C);
-            Assert.DoesNotContain(m.Inf.Recomendar(m.Inf.Evaluar()), x => x.D.Contains("procesador"));
+            Assert.Equal("info", m.Inf.Evaluar()["cpu"].Nivel);
+            Assert.Equal("Sin datos", m.Tarjeta("Procesador").Chip);
+            Assert.DoesNotContain(m.Inf.Recomendar(m.Inf.Evaluar()), x => x.Detalle.Contains("procesador"));
         }
     }
 }

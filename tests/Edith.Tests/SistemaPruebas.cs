@@ -16,17 +16,17 @@ namespace Edith.Tests
                 var m = Maquina.Escanear("notebook");
                 Assert.Equal("88 %", m.Val("bat", "Vida útil restante"));
                 Assert.Equal("ok", m.Nivel("bat", "Diagnóstico del cargador"));
-                Assert.Equal(50.ToString("N1") + " Wh de diseño → " + 44.ToString("N1") + " Wh actuales", m.Tarjeta("Batería").D);
+                Assert.Equal(50.ToString("N1") + " Wh de diseño → " + 44.ToString("N1") + " Wh actuales", m.Tarjeta("Batería").Detalle);
                 Assert.Equal("Windows Defender (activo, actualizado)", m.Val("so", "Antivirus"));
                 Assert.StartsWith("Compatible", m.Val("so", "Actualizar a Windows 11"));
                 Assert.Contains("Actualizar a Windows 11", m.Recomendaciones());
                 var w = m.Tarjeta("Windows");
-                Assert.Equal("Sin soporte", w.C);
-                Assert.Equal("Microsoft Windows 10 Pro · Activado", w.P);
-                Assert.Equal("Antivirus Windows Defender activo · Firewall activo", w.D);
+                Assert.Equal("Sin soporte", w.Chip);
+                Assert.Equal("Microsoft Windows 10 Pro · Activado", w.Principal);
+                Assert.Equal("Antivirus Windows Defender activo · Firewall activo", w.Detalle);
                 var s = m.Tarjeta("Seguridad");
-                Assert.Equal("Protegido", s.C);
-                Assert.Equal("Secure Boot activo · TPM 2.0", s.P);
+                Assert.Equal("Protegido", s.Chip);
+                Assert.Equal("Secure Boot activo · TPM 2.0", s.Principal);
             }
         }
 
@@ -67,7 +67,7 @@ namespace Edith.Tests
         public void UnEscritorioNoTieneBateria()
         {
             var m = Maquina.Escanear("escritorio");
-            Assert.Equal("Sin batería", m.Tarjeta("Batería").P);
+            Assert.Equal("Sin batería", m.Tarjeta("Batería").Principal);
         }
 
         [Fact]
