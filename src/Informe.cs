@@ -264,11 +264,11 @@ namespace Edith {
             }
 
             // --- Placa madre ---
-            string p3 = Lvl("placa", "Antigüedad estimada");
+            string placaLvl = Lvl("placa", "Antigüedad estimada");
             string modPlaca = Val("placa", "Modelo del equipo");
             if(modPlaca.Length == 0 || modPlaca.StartsWith(Escaner.NoInformado)) modPlaca = Val("placa", "Modelo de la placa");
             string antig = Rx.M(Val("placa", "Antigüedad estimada"), @"(\d+)\s*años", out m) ? "Plataforma de ≈ " + m.Groups[1].Value + " años" : "";
-            card("Placa madre", p3 == "ok" ? "Reciente" : p3 == "warn" ? "Edad media" : p3 == "bad" ? "Antigua" : "Sin datos", p3.Length > 0 ? p3 : "info",
+            card("Placa madre", placaLvl == "ok" ? "Reciente" : placaLvl == "warn" ? "Edad media" : placaLvl == "bad" ? "Antigua" : "Sin datos", placaLvl.Length > 0 ? placaLvl : "info",
                 Rx.Rep(esc.FabPlacaResumen + " " + modPlaca, @"\s*\(.*\)$", "").Trim(), (antig + " · BIOS " + Val("placa", "Versión de BIOS")).Trim(' ', '·'));
 
             // --- Windows ---
@@ -348,10 +348,10 @@ namespace Edith {
             sb.Append("<h3>¿Es suficiente para el uso diario?</h3><div class=\"perf\">");
             foreach(var par in new[] { new[] { "ram", "Memoria RAM" }, new[] { "disco", "Disco" }, new[] { "cpu", "Procesador" } }) {
                 var d = ev[par[0]];
-                string color3 = d.Nivel == "ok" ? "#15803D" : d.Nivel == "warn" ? "#B45309" : d.Nivel == "bad" ? "#DC2626" : "#9CA3AF";
+                string color = d.Nivel == "ok" ? "#15803D" : d.Nivel == "warn" ? "#B45309" : d.Nivel == "bad" ? "#DC2626" : "#9CA3AF";
                 int seg = d.Nivel == "ok" ? 3 : d.Nivel == "warn" ? 2 : d.Nivel == "bad" ? 1 : 0;
                 var segmentos = new StringBuilder();
-                for(int j = 1; j <= 3; j++) segmentos.Append(j <= seg ? "<i style=\"background:" + color3 + "\"></i>" : "<i></i>");
+                for(int j = 1; j <= 3; j++) segmentos.Append(j <= seg ? "<i style=\"background:" + color + "\"></i>" : "<i></i>");
                 sb.Append("<div class=\"pf\"><small>" + par[1] + "</small><div class=\"v " + d.Nivel + "\">" + H(d.Titulo) + " · " + H(d.Valor) + "</div><div class=\"barra\">" + segmentos + "</div><div class=\"d\">" + H(d.Detalle) + "</div></div>");
             }
             sb.Append("</div>");
@@ -428,13 +428,13 @@ namespace Edith {
             string edge = BuscarEdge();
             // Un perfil propio por invocación evita conflictos con instancias abiertas y el bloqueo de Singleton.
             int pid = Process.GetCurrentProcess().Id;
-            string html0 = Path.Combine(Path.GetTempPath(), "EDITH_reporte_" + pid + ".html");
+            string rutaHtml = Path.Combine(Path.GetTempPath(), "EDITH_reporte_" + pid + ".html");
             string userdir = Path.Combine(Path.GetTempPath(), "EDITH_edge_" + pid);
             try {
                 if(edge == null) return false;
-                File.WriteAllText(html0, html, new UTF8Encoding(true));
+                File.WriteAllText(rutaHtml, html, new UTF8Encoding(true));
                 if(File.Exists(destino)) File.Delete(destino);
-                string uri = new Uri(html0).AbsoluteUri;
+                string uri = new Uri(rutaHtml).AbsoluteUri;
                 string argumentos = "--headless --disable-gpu --no-first-run --no-default-browser-check --disable-extensions --no-pdf-header-footer " +
                     "--user-data-dir=\"" + userdir + "\" --print-to-pdf=\"" + destino + "\" \"" + uri + "\"";
                 var psi = new ProcessStartInfo(edge, argumentos) { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden };
@@ -446,7 +446,7 @@ namespace Edith {
             } catch { return false;
             } finally {
                 try {
-                    if(File.Exists(html0)) File.Delete(html0);
+                    if(File.Exists(rutaHtml)) File.Delete(rutaHtml);
                 } catch {
                 }
                 try {
